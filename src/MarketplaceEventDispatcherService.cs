@@ -4,34 +4,23 @@ using System.Linq;
 using System.ServiceProcess;
 using Fenlalio.CommonLibrary.Collections;
 using Fenlalio.CommonLibrary.Common;
-using Fenlalio.CommonLibrary.Entities.Communications.Enums;
 using Fenlalio.CommonLibrary.EntitiesBase;
-using Fenlalio.CommonLibrary.Exceptions;
 using Fenlalio.CommonLibrary.Helpers;
 using Fenlalio.CommonLibrary.SOA;
 using Fenlalio.CommonLibrary.Services.Contracts.Common;
 using Fenlalio.CommonLibrary.Services.Contracts.Communications;
-using Fenlalio.CommonLibrary.WindowsServicesBase;
 using AlneDex.CommonBusiness.EventDispatcherServiceBase;
 using AlneDex.CommonBusiness.Services.Contracts.Events;
 using AlneDex.CommonBusiness.Services.Contracts.Workflow;
 using AlneDex.Services.Community.Contracts.Companies;
 using AlneDex.Services.Community.Contracts.Users;
-using AlneDex.Services.Marketplace.Contracts.Correspondence;
-using AlneDex.Services.Marketplace.Contracts.Procedures;
 using AlneDex.Services.Marketplace.Contracts.ProcedureTeams;
 using AlneDex.Services.Marketplace.Contracts.Tendering;
 using Fenlalio.CommonLibrary.Entities.Communications;
 using Fenlalio.CommonLibrary.Entities.Events;
 using AlneDex.Services.Marketplace.Contracts.Businessunits;
-using AlneDex.CommonBusiness.Services.Contracts.Communications;
 using AlneDex.Services.Marketplace.Contracts.References;
-using Fenlalio.CommonLibrary.Services.Contracts.Entities.Operators;
-using Fenlalio.CommonLibrary.Common.Enums;
 using AlneDex.Services.Marketplace.Contracts.Reference;
-using AlneDex.Services.Marketplace.Contracts.ProceduresAwards;
-using Fenlalio.CommonLibrary.Entities.Operators;
-using AlneDex.Services.Marketplace.Contracts.Common;
 
 
 
@@ -41,6 +30,11 @@ namespace AlneDex.WindowsServices.EventDispatcher
     {
         //------------------------------
         // COMPONENTS
+
+        public MarketplaceEventDispatcherService()
+        {
+            InitializeComponent();
+        }
 
         #region Designer generated code
 

@@ -1,6 +1,5 @@
 using AlneDex.CommonBusiness.Entities.Events;
 using System.ServiceProcess;
-using AlneDex.CommonBusiness.EventDispatcher;
 using System.Net;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
