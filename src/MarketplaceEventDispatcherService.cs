@@ -373,7 +373,7 @@ namespace AlneDex.WindowsServices.EventDispatcher
             // exception is ArgumentNullException even for whitespace.
             if (string.IsNullOrWhiteSpace(p_roleCode))
             {
-                throw new ArgumentNullException(string.Format("Role unique identifier cannot be empty"), "p_roleCode");
+                throw new ArgumentNullException("p_roleCode", string.Format("Role unique identifier cannot be empty"));
             }
 
             GetUsersGroupMembersByUsersGroupRoleUniqueIdentifierResponseMessage response = null;
@@ -412,7 +412,7 @@ namespace AlneDex.WindowsServices.EventDispatcher
         {
             if(string.IsNullOrWhiteSpace(p_teamCode))
             {
-                throw new ArgumentNullException(string.Format("Team unique identifier cannot be empty"), "p_teamCode");
+                throw new ArgumentNullException("p_teamCode", string.Format("Team unique identifier cannot be empty"));
             }
 
             GetUsersGroupMembersByUsersGroupUniqueIdentifierResponseMessage response = null;
@@ -454,7 +454,7 @@ namespace AlneDex.WindowsServices.EventDispatcher
         {
             if(string.IsNullOrWhiteSpace(p_businessUnitUniqueIdentifier))
             {
-                throw new ArgumentNullException(string.Format("Business Unit unique identifier cannot be empty"), "p_businessUnitUniqueIdentifier");
+                throw new ArgumentNullException("p_businessUnitUniqueIdentifier", string.Format("Business Unit unique identifier cannot be empty"));
             }
 
             string[] userContactCodes = null;
