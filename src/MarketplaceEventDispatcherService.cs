@@ -199,9 +199,9 @@ namespace AlneDex.WindowsServices.EventDispatcher
         /// The code given here is passed as a user code, and the owners are the business units
         /// returned for it.
         /// </summary>
-        private IEnumerable<OwnerCreateDataContract> GetMyGroupsOwners(string p_groupCode)
+        private IEnumerable<OwnerCreateDataContract> GetMyGroupsOwners(string p_userCode)
         {
-            CustomList<AlneDex.Services.Marketplace.Contracts.Businessunits.GetContactsFromUserBUQueryResultSetDataContract> myGroupsContacts = getMyGroupsContacts(p_groupCode);
+            CustomList<AlneDex.Services.Marketplace.Contracts.Businessunits.GetContactsFromUserBUQueryResultSetDataContract> myGroupsContacts = getMyGroupsContacts(p_userCode);
 
             if (myGroupsContacts != null && myGroupsContacts.Count > 0)
             {
@@ -221,9 +221,9 @@ namespace AlneDex.WindowsServices.EventDispatcher
         /// The code given here is passed as a user code. Each key linked to it is treated as a
         /// company.
         /// </summary>
-        private IEnumerable<OwnerCreateDataContract> GetMyCompaniesOwners(string p_companyCode)
+        private IEnumerable<OwnerCreateDataContract> GetMyCompaniesOwners(string p_userCode)
         {
-            CustomList<UserKeyDataContract> myCompaniesKeys = getMyCompaniesKeys(p_companyCode);
+            CustomList<UserKeyDataContract> myCompaniesKeys = getMyCompaniesKeys(p_userCode);
 
             if (myCompaniesKeys != null && myCompaniesKeys.Count > 0)
             {
@@ -275,10 +275,10 @@ namespace AlneDex.WindowsServices.EventDispatcher
                 }
                 else if (recipient.OwnerType.Equals("MyGroups"))
                 {
-                    var myCompaniesContact = getMyGroupsContacts(recipient.Code);
-                    if (myCompaniesContact != null)
+                    var myGroupsContacts = getMyGroupsContacts(recipient.Code);
+                    if (myGroupsContacts != null)
                     {
-                        foreach (var contact in myCompaniesContact)
+                        foreach (var contact in myGroupsContacts)
                         {
                             addSMSContacts(ret, contact.Mobile);
                         }
