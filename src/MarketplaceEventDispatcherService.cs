@@ -73,8 +73,7 @@ namespace AlneDex.WindowsServices.EventDispatcher
         /// </summary>
         protected override void SendEventSubscription(EventRaised p_event, EventSubscriptionDataContract p_subscription)
         {
-            EventSubscriptionJobTypeDataContract jobType = p_subscription.JobType;
-            if (jobType == EventSubscriptionJobTypeDataContract.SendTask)
+            if (p_subscription.JobType == EventSubscriptionJobTypeDataContract.SendTask)
             {
                 SendCreateTaskSubscription(p_event, p_subscription);
                 return;
@@ -373,7 +372,7 @@ namespace AlneDex.WindowsServices.EventDispatcher
             // exception is ArgumentNullException even for whitespace.
             if (string.IsNullOrWhiteSpace(p_roleCode))
             {
-                throw new ArgumentNullException("p_roleCode", string.Format("Role unique identifier cannot be empty"));
+                throw new ArgumentNullException("p_roleCode", "Role unique identifier cannot be empty");
             }
 
             GetUsersGroupMembersByUsersGroupRoleUniqueIdentifierResponseMessage response = null;
@@ -412,7 +411,7 @@ namespace AlneDex.WindowsServices.EventDispatcher
         {
             if(string.IsNullOrWhiteSpace(p_teamCode))
             {
-                throw new ArgumentNullException("p_teamCode", string.Format("Team unique identifier cannot be empty"));
+                throw new ArgumentNullException("p_teamCode", "Team unique identifier cannot be empty");
             }
 
             GetUsersGroupMembersByUsersGroupUniqueIdentifierResponseMessage response = null;
@@ -454,7 +453,7 @@ namespace AlneDex.WindowsServices.EventDispatcher
         {
             if(string.IsNullOrWhiteSpace(p_businessUnitUniqueIdentifier))
             {
-                throw new ArgumentNullException("p_businessUnitUniqueIdentifier", string.Format("Business Unit unique identifier cannot be empty"));
+                throw new ArgumentNullException("p_businessUnitUniqueIdentifier", "Business Unit unique identifier cannot be empty");
             }
 
             string[] userContactCodes = null;
@@ -655,8 +654,7 @@ namespace AlneDex.WindowsServices.EventDispatcher
                                                                                                                     });
                 userKeyMessage.QueryParameters = new GetUserKeysFromUserCodeQueryParametersDataContract();
                 userKeyMessage.QueryParameters.UserCode = userCode;
-                GetUserKeysFromUserCodeResponseMessage userKeyResponse;
-                userKeyResponse = refSrv.GetUserKeysFromUserCode(userKeyMessage);
+                GetUserKeysFromUserCodeResponseMessage userKeyResponse = refSrv.GetUserKeysFromUserCode(userKeyMessage);
                 // Returns null when the service gives no result set, so callers must check for
                 // null. The response itself is assumed to be non-null.
                 return userKeyResponse.QueryResult != null ? userKeyResponse.QueryResult.Items : null;
